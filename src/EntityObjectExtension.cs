@@ -117,13 +117,17 @@ namespace AlroMex
             {
                 switch (tipo)
                 {
-                    case "int":
                     case "Int16":
+                        valorConvertido = Int16.Parse(Valor.ToString());
+                        break;
+
+                    case "int":
                     case "Int32":
-                    case "Int64":
-                        // Int16 and Int64 values are also parsed as Int32. Text outside the Int32
-                        // range throws OverflowException.
                         valorConvertido = Int32.Parse(Valor.ToString());
+                        break;
+
+                    case "Int64":
+                        valorConvertido = Int64.Parse(Valor.ToString());
                         break;
 
                     case "double":

@@ -309,6 +309,8 @@ namespace AlroMex
                     Select += string.Format("it.{0} ", Identificador(campo));
                     Contador += 1;
                 }
+                if (Total > 1)
+                    Select = string.Format("ROW({0})", Select);
             }
             else
             {

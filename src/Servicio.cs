@@ -304,7 +304,7 @@ namespace AlroMex {
 			string															tipo		= string.Empty;
 			object															valor		= null;
 			foreach (PropertyInfo Col in props) {
-				if (!Col.Name.Contains("Reference") && !descartados.Contains(Col.Name)) {
+				if (!Col.Name.Contains("Reference") && !descartados.Contains(Col.Name) && !typeof(IRelatedEnd).IsAssignableFrom(Col.PropertyType) && !Col.PropertyType.IsSubclassOf(typeof(EntityObject))) {
 					nombre	= Col.Name;
 					tipo	= (Col.PropertyType.Name.Contains("Nullable")) ? Nullable.GetUnderlyingType(Col.PropertyType).Name : Col.PropertyType.Name;
 					if (tipo=="DateTime") {

@@ -420,7 +420,7 @@ namespace AlroMex.Core
             Object valor = null;
             foreach (PropertyInfo property in props)
             {
-                if (!property.Name.Contains("Reference") && !invalidos.Contains(property.Name))
+                if (!property.Name.Contains("Reference") && !invalidos.Contains(property.Name) && !typeof(IRelatedEnd).IsAssignableFrom(property.PropertyType) && !property.PropertyType.IsSubclassOf(typeof(EntityObject)))
                 {
                     propiedad = property.Name;
 
