@@ -15,7 +15,7 @@ namespace Ejemplo
     public class MELREVO_Cotizacion_BD : ObjectContext
     {
         public MELREVO_Cotizacion_BD(string Archivo)
-            : base("metadata=res://*/Modelo.csdl|res://*/Modelo.ssdl|res://*/Modelo.msl;provider=System.Data.SQLite.Linq;provider connection string=\"Data Source=" + Archivo + "\"", "MELREVO_Cotizacion_BD")
+            : base("metadata=res://*/Modelo.csdl|res://*/Modelo.ssdl|res://*/Modelo.msl;provider=System.Data.SQLite.Linq;provider connection string=\"Data Source=" + Archivo + ";Foreign Keys=True\"", "MELREVO_Cotizacion_BD")
         {
         }
 

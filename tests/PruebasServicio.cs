@@ -200,6 +200,7 @@ namespace Pruebas
         [InlineData("{'operation':'Insert','params':{'Entidad':'Cliente','Datos':{'Nombres':'Eva'}}}")]
         [InlineData("{'operation':'Select','params':{'Entidad':'Cliente','Clave':'Id','Valor':99}}")]
         [InlineData("{'operation':'Delete','params':{'Entidad':'Cliente','Clave':'Id','Valor':99}}")]
+        [InlineData("{'operation':'InsertHijo','params':{'Entidad':'Cotizacion','Datos':{'Folio':'H-9'},'DatosPadre':{'Entidad':'Cliente','Clave':'Id','Valor':42}}}")]
         public void ErrorEnLaPeticion_RespondeErrorSinGuardarNada(string comando)
         {
             Sembrar();
@@ -208,7 +209,10 @@ namespace Pruebas
             Assert.Equal("Error", respuesta["Estado"]);
             Assert.NotEmpty((string)respuesta["Mensaje"]);
             using (MELREVO_Cotizacion_BD contexto = Contexto())
+            {
                 Assert.Equal(2, contexto.CreateObjectSet<Cliente>().Count());
+                Assert.Equal(1, contexto.CreateObjectSet<Cotizacion>().Count());
+            }
         }
 
         [Fact]
