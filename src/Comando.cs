@@ -17,7 +17,7 @@ namespace AlroMex
 
         public Object[] FormatearParametros(Dictionary<string, Object> Operacion) {
             Object[] resultado=null;
-            if (Operacion["params"] != null)
+            if (Operacion.ContainsKey("params") && Operacion["params"] != null)
                 resultado = ((Dictionary<string, Object>)(Operacion["params"])).Values.ToArray();
 
             return resultado;

@@ -134,11 +134,11 @@ namespace AlroMex
                     case "Double":
                         // Parsing uses the current culture, so "1,5" and "1.5" give different
                         // results on different machines.
-                        valorConvertido = double.Parse(Valor.ToString());
+                        valorConvertido = Valor is double ? Valor : double.Parse(Valor.ToString());
                         break;
 
                     case "DateTime":
-                        valorConvertido = DateTime.Parse(Valor.ToString());
+                        valorConvertido = Valor is DateTime ? Valor : DateTime.Parse(Valor.ToString());
                         break;
 
                     // Any other type, such as string, decimal or bool, is passed through
@@ -494,9 +494,10 @@ namespace AlroMex
     #region ClonarEntity
 
         /// <summary>
-        /// Variable para rastrear las llaves propias
+        /// Variable para rastrear las llaves propias, nueva en cada clonación y propia de cada hilo
         /// </summary>
-        private static readonly List<SelfReferencesTracking> _tracking = new List<SelfReferencesTracking>();
+        [ThreadStatic]
+        private static List<SelfReferencesTracking> _tracking;
         /// <summary>
         /// Implementar metodo para clonar una entidad
         /// </summary>
@@ -511,6 +512,8 @@ namespace AlroMex
 
             /* Identificar y manejar las referencias propias o a entidades con relaciones recursivas */
             //******************
+            if (!isRecursive || _tracking == null)
+                _tracking = new List<SelfReferencesTracking>();
             _tracking.Add(new SelfReferencesTracking()
             {
                 EntitySetName = entityObject.EntityKey.EntitySetName,
@@ -546,9 +549,9 @@ namespace AlroMex
                                         var selfRefrencedEntityObject = (EntityObject)myProperty.GetValue(entityObject, null);
                                         //******************
                                         EntityObject selfRefrencingEntityObject = null;
-                                        // Finds the clone made earlier for the same entity set
-                                        // whose original key matches, so a self reference points
-                                        // to the copy and not to the original record. Matching
+                                        // Finds the clone made earlier in this call for the same
+                                        // entity set whose original key matches, so a self reference
+                                        // points to the copy and not to the original record. Matching
                                         // needs both the member name and the boxed value to
                                         // compare equal with ==.
                                         foreach (var x in _tracking.Where(x => x.EntitySetName == selfRefrencedEntityObject.EntityKey.EntitySetName))

@@ -226,12 +226,12 @@ namespace AlroMex
 
             foreach (string s in referencias)
             {
-                _consulta.Include(s);
+                _consulta = _consulta.Include(s);
             }
 
             foreach (string s in colecciones)
             {
-                _consulta.Include(s);
+                _consulta = _consulta.Include(s);
             }
 
             IList _lista = _consulta.ToList();

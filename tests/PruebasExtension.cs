@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.Objects.DataClasses;
 using AlroMex;
 using Ejemplo;
@@ -18,6 +19,16 @@ namespace Pruebas
         public double? Peso { get; set; }
         public DateTime? Caducidad { get; set; }
         public string Nombre { get; set; }
+    }
+
+    /// <summary>
+    /// Entidad que se referencia a sí misma; Clone la reconoce por el atributo de navegación.
+    /// </summary>
+    public class Nodo : EntityObject
+    {
+        public string Nombre { get; set; }
+        [EdmRelationshipNavigationProperty("Pruebas", "NodoPadre", "Padre")]
+        public Nodo Padre { get; set; }
     }
 
     /// <summary>
@@ -64,6 +75,19 @@ namespace Pruebas
 
             Assert.Equal(9, destino.Id);
             Assert.Equal(new object[] { (short)3, 5000000000L, 2.0, new DateTime(2026, 1, 15), "Caja" }, new object[] { destino.Lote, destino.Serie, destino.Peso, destino.Caducidad, destino.Nombre });
+        }
+
+        [Fact]
+        public void Clone_LaReferenciaPropiaApuntaSoloACopiasDeLaMismaLlamada()
+        {
+            Nodo raiz = new Nodo { Nombre = "Raiz", EntityKey = new EntityKey("C.Nodo", "Id", 1) };
+            raiz.Padre = raiz;
+            Nodo copia = (Nodo)raiz.Clone();
+
+            Assert.Equal("Raiz", copia.Nombre);
+            Assert.Same(copia, copia.Padre);
+            // La copia de la raíz es de la llamada anterior: la hoja no debe apuntar a ella.
+            Assert.Null(((Nodo)new Nodo { Padre = raiz, EntityKey = new EntityKey("C.Nodo", "Id", 2) }.Clone()).Padre);
         }
 
         [Fact]

@@ -153,6 +153,7 @@ namespace Pruebas
             dynamic entidades = Datos("{'operation':'Entidades','params':null}");
 
             Assert.Equal("Cliente:Id,Cotizacion:Id,Producto:Id", string.Join(",", ((object[])entidades).Cast<Dictionary<string, object>>().Select(e => e["name"] + ":" + e["keyFirstField"])));
+            Assert.Equal(Json.Serialize(entidades), Json.Serialize(Datos("{'operation':'Entidades'}")));
         }
 
         [Fact]
@@ -180,7 +181,7 @@ namespace Pruebas
         }
 
         [Fact]
-        public void RepositorioSelect_UnCampoDaValoresYDosDanFilas()
+        public void RepositorioSelect_UnCampoDaValoresDosDanFilasYElFiltroTraeLosRelacionados()
         {
             Sembrar();
             using (MELREVO_Cotizacion_BD contexto = Contexto())
@@ -192,6 +193,10 @@ namespace Pruebas
                 Assert.Equal("F-1", fila["Folio"]);
                 Assert.Equal(1500.5, fila["Total"]);
                 Assert.Equal(new[] { "Tornillo:2.5", "Tuerca:" }, repositorio.Select("Producto", new List<string> { "Nombre", "Precio" }).Cast<IDataRecord>().Select(f => f["Nombre"] + ":" + f["Precio"]));
+
+                Cotizacion cotizacion = (Cotizacion)repositorio.Select("Cotizacion", new Dictionary<string, object> { { "Id", 1 } })[0];
+                Assert.Equal("Ana", cotizacion.Cliente.Nombre);
+                Assert.Equal("Tornillo", cotizacion.Producto.Single().Nombre);
             }
         }
 
