@@ -377,7 +377,7 @@ namespace AlroMex
             PropertyInfo[] propiedades = contexto.GetType().GetProperties();
 
             // This also matches by base type name, so it counts EntityReference<T> properties.
-            cantidadReferenica = (from prop in propiedades.Cast<PropertyInfo>()
+            cantidadReferenica = (from prop in propiedades
                                  /* Identificar si es una referencia */
                                  where prop.PropertyType.BaseType.Name == "EntityReference"
                                  select prop
@@ -397,7 +397,7 @@ namespace AlroMex
             List<string> datosRef = new List<string>();
             PropertyInfo[] propiedades = contexto.GetType().GetProperties();
 
-            datosRef = (from prop in propiedades.Cast<PropertyInfo>()
+            datosRef = (from prop in propiedades
                                   /* Identificar si es una referencia */
                                   where prop.PropertyType.BaseType.Name == "EntityReference"
                                   select prop.Name.Replace("Reference", string.Empty)
@@ -410,7 +410,7 @@ namespace AlroMex
         public static void CargarReferencias(this EntityObject contexto)
         {
             PropertyInfo[] propiedades = contexto.GetType().GetProperties();
-            var referencias = from prop in propiedades.Cast<PropertyInfo>()
+            var referencias = from prop in propiedades
                               where prop.PropertyType.BaseType.Name == "EntityReference"
                               select prop;
             MethodInfo metodoAEjecutar = null;
@@ -419,7 +419,7 @@ namespace AlroMex
             {
                 // The parameterless Load is found by reflection, because the generic reference
                 // type is not known at compile time. It throws if the reference property is null.
-                metodoAEjecutar = (from metodo in propInfo.GetValue(contexto, null).GetType().GetMethods().Cast<MethodInfo>()
+                metodoAEjecutar = (from metodo in propInfo.GetValue(contexto, null).GetType().GetMethods()
                                    where metodo.Name == "Load" && metodo.GetParameters().Count() == 0
                                    select metodo).First();
                 metodoAEjecutar.Invoke(propInfo.GetValue(contexto, null), null);
@@ -437,7 +437,7 @@ namespace AlroMex
             int cantidadRef = 0;
             PropertyInfo[] propiedades = contexto.GetType().GetProperties();
 
-            cantidadRef = (from prop in propiedades.Cast<PropertyInfo>()
+            cantidadRef = (from prop in propiedades
                                   /* Identificar si es una colección */
                                   where prop.PropertyType.UnderlyingSystemType.Name.Contains("EntityCollection")
                                   select prop.Name).Count();
@@ -456,7 +456,7 @@ namespace AlroMex
             List<string> datosRef = new List<string>();
             PropertyInfo[] propiedades = contexto.GetType().GetProperties();
 
-            datosRef = (from prop in propiedades.Cast<PropertyInfo>()
+            datosRef = (from prop in propiedades
                                   /* Identificar si es una colección */
                                   where prop.PropertyType.UnderlyingSystemType.Name.Contains("EntityCollection")
                                   select prop.Name).ToList<string>();
@@ -471,7 +471,7 @@ namespace AlroMex
             MethodInfo[] metodos = null;
             MethodInfo metodoAEjecutar = null;
             object coleccion = null;
-            var colecciones = from prop in propiedades.Cast<PropertyInfo>()
+            var colecciones = from prop in propiedades
                               where prop.PropertyType.UnderlyingSystemType.Name.Contains("EntityCollection")
                               select prop;
 
@@ -480,7 +480,7 @@ namespace AlroMex
                 coleccion = propInfo.GetValue(contexto, null);
                 metodos = coleccion.GetType().GetMethods();
                 
-                metodoAEjecutar = (from metodo in metodos.Cast<MethodInfo>()
+                metodoAEjecutar = (from metodo in metodos
                                    where metodo.Name == "Load" && metodo.GetParameters().Count() == 0
                                    select metodo).First();
                 // Each collection is loaded from the store, and every collection property requires

@@ -327,7 +327,7 @@ namespace AlroMex
             List<PropertyInfo> miembros = new List<PropertyInfo>();
             PropertyInfo[] miembrosO = objT.GetType().GetProperties(BindingFlags.Public |BindingFlags.Instance |BindingFlags.GetProperty |BindingFlags.SetProperty |BindingFlags.DeclaredOnly);
             
-            var estructura = from propiedad in miembrosO.Cast<PropertyInfo>()
+            var estructura = from propiedad in miembrosO
                              where (!propiedad.PropertyType.IsGenericType ||
                                  propiedad.PropertyType.GetGenericTypeDefinition() != typeof(System.Data.Objects.DataClasses.EntityReference<>)) &&
                                 (!propiedad.PropertyType.IsGenericType ||
@@ -355,7 +355,7 @@ namespace AlroMex
 
 
             // Propiedades directas
-            miembrosO = (from propiedad in miembrosO.Cast<PropertyInfo>()
+            miembrosO = (from propiedad in miembrosO
                          where (!propiedad.PropertyType.IsGenericType ||
                              propiedad.PropertyType.GetGenericTypeDefinition() != typeof(System.Data.Objects.DataClasses.EntityReference<>)) &&
                             (!propiedad.PropertyType.IsGenericType ||
@@ -418,7 +418,7 @@ namespace AlroMex
             List<PropertyInfo> miembros = new List<PropertyInfo>();
             PropertyInfo[] miembrosO = objT.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.GetProperty | BindingFlags.SetProperty | BindingFlags.DeclaredOnly);
 
-            var estructura = from propiedad in miembrosO.Cast<PropertyInfo>()
+            var estructura = from propiedad in miembrosO
                              select new
                              {
                                  Nombre = propiedad.Name,

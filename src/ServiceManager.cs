@@ -19,7 +19,7 @@ namespace AlroMex
 
             Assembly[] assemblyes = AppDomain.CurrentDomain.GetAssemblies();
             
-            Assembly asmCore = assemblyes.Cast<Assembly>().Where(tmpCore => tmpCore.GetName().Name == "AlroMex").FirstOrDefault();
+            Assembly asmCore = assemblyes.Where(tmpCore => tmpCore.GetName().Name == "AlroMex").FirstOrDefault();
             
             if (asmCore != null)
             {
