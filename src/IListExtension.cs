@@ -14,8 +14,6 @@ namespace AlroMex
         {
             List<Dictionary<string, Object>> resultado = new List<Dictionary<string, object>>();
 
-            string resultadoSerializado = string.Empty;
-
             foreach (Object entity in contexto)
             {
                 resultado.Add(((EntityObject)entity).ToDictionary(Referencias,Colecciones));

@@ -50,7 +50,6 @@ namespace AlroMex
 
         public object Copiar(string Entidad, string Clave, object Valor, Dictionary<string, object> Datos)
         {
-            Adaptador adp = new Adaptador();
             string EntityKeyValue = string.Format("{0}.{1}",_contexto.DefaultContainerName,Entidad);
             EntityKey ek = new EntityKey(EntityKeyValue, Clave, Valor);
             EntityObject obO = (EntityObject)_contexto.GetObjectByKey(ek);
@@ -324,7 +323,6 @@ namespace AlroMex
         {
             Adaptador adp = new Adaptador();
             EntityObject objT = adp.CrearTipo(_contexto.GetType(), Entidad);
-            List<PropertyInfo> miembros = new List<PropertyInfo>();
             PropertyInfo[] miembrosO = objT.GetType().GetProperties(BindingFlags.Public |BindingFlags.Instance |BindingFlags.GetProperty |BindingFlags.SetProperty |BindingFlags.DeclaredOnly);
             
             var estructura = from propiedad in miembrosO
@@ -347,7 +345,6 @@ namespace AlroMex
         {
             Adaptador adp = new Adaptador();
             EntityObject objT = adp.CrearTipo(_contexto.GetType(), Entidad);
-            List<PropertyInfo> miembros = new List<PropertyInfo>();
             PropertyInfo[] miembrosO = objT.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.GetProperty | BindingFlags.SetProperty | BindingFlags.DeclaredOnly);
             IList Referencias = null;
             IList Colecciones = null;
@@ -415,7 +412,6 @@ namespace AlroMex
         {
             Adaptador adp = new Adaptador();
             EntityObject objT = adp.CrearTipo(_contexto.GetType(), Entidad);
-            List<PropertyInfo> miembros = new List<PropertyInfo>();
             PropertyInfo[] miembrosO = objT.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.GetProperty | BindingFlags.SetProperty | BindingFlags.DeclaredOnly);
 
             var estructura = from propiedad in miembrosO

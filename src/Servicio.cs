@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections;
-using System.Collections.ObjectModel;
 using System.Linq;
 using System.Web;
 using System.Data;
@@ -83,7 +82,6 @@ namespace AlroMex {
 			Response	Respuesta = new Response();
 			try {
 				Repositorio			Repo		= new Repositorio(this._contexto);
-				List<string>		claveslectura		= new List<string>();
 				List<string>		camposCopiar		= new List<string>();
 				Dictionary<string, object> clave		= new Dictionary<string, object>();
 				clave.Add(Clave, Valor);
@@ -262,8 +260,7 @@ namespace AlroMex {
 		public string Entidades() {
 			Response																						oResultado = new Response();
 			try {
-				ReadOnlyCollection<GlobalItem>	entidades	= this._contexto.MetadataWorkspace.GetItems(DataSpace.CSpace);
-				var entities2	= (from meta in this._contexto.MetadataWorkspace.GetItems(DataSpace.CSpace).Where(m => m.BuiltInTypeKind == BuiltInTypeKind.EntityType)
+				var entidades	= (from meta in this._contexto.MetadataWorkspace.GetItems(DataSpace.CSpace).Where(m => m.BuiltInTypeKind == BuiltInTypeKind.EntityType)
 									 select new { meta, m = meta as EntityType })
 									 .Select(m => new { m, properties = m.m.Properties })
 									.Select(m => new {
@@ -282,7 +279,7 @@ namespace AlroMex {
 				oResultado.Estado	= "OK";
 				oResultado.Mensaje	= "Entidades dentro del contexto.";
 				JavaScriptSerializer	Serializador = new JavaScriptSerializer();
-				oResultado.Datos		= Serializador.Serialize(entities2);
+				oResultado.Datos		= Serializador.Serialize(entidades);
 			} catch (Exception oEx) {
 				oResultado.Estado	= "Error";
 				oResultado.Mensaje	= (oEx.Message == null) ? "Error en Entidades()" : oEx.Message;

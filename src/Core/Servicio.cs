@@ -98,10 +98,9 @@ namespace AlroMex.Core
             {
                 Repositorio repositorio = new Repositorio(_contexto);
                 List<string> select = new List<string>();
-                List<string> include = new List<string>();
                 Dictionary<string, object> where= new Dictionary<string, object>();
                 where.Add(Clave, Valor);
-                IList clientes = repositorio.Select(Entidad, include, where);
+                IList clientes = repositorio.Select(Entidad, select, where);
 
                 EntityObject cliente = (System.Data.Objects.DataClasses.EntityObject)clientes[0];
 
