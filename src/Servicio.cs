@@ -82,10 +82,10 @@ namespace AlroMex {
 			Response	Respuesta = new Response();
 			try {
 				Repositorio			Repo		= new Repositorio(this._contexto);
-				List<string>		camposCopiar		= new List<string>();
+				List<string>		campos		= new List<string>();
 				Dictionary<string, object> clave		= new Dictionary<string, object>();
 				clave.Add(Clave, Valor);
-				IList				Lista	= Repo.Select(Entidad, camposCopiar, clave);
+				IList				Lista	= Repo.Select(Entidad, campos, clave);
 				EntityObject		Item	= (EntityObject) Lista[0];
 				JavaScriptSerializer	Serializador = new JavaScriptSerializer();
 				string					Json = Serializador.Serialize(Item.ToDictionary(true, false));
@@ -160,11 +160,11 @@ namespace AlroMex {
 			Response	Respuesta = new Response();
 			try {
 				Repositorio					Repo	= new Repositorio(this._contexto);
-				Dictionary<string, object>	modificaciones = (Dictionary<string, object>) Clave;
+				Dictionary<string, object>	clave	= (Dictionary<string, object>) Clave;
 				Dictionary<string, object>	datosUpdate	= (Dictionary<string, object>) Datos;
-				object						Consulta	= Repo.Update(Entidad, modificaciones, datosUpdate);
+				object						Item	= Repo.Update(Entidad, clave, datosUpdate);
 				JavaScriptSerializer		Serializador = new JavaScriptSerializer();
-				string						Json		= Serializador.Serialize(((EntityObject) Consulta).ToDictionary(false, false));
+				string						Json		= Serializador.Serialize(((EntityObject) Item).ToDictionary(false, false));
 				Respuesta.Estado	= "OK";
 				Respuesta.Mensaje	= "Actualización de registro correcta";
 				Respuesta.Datos		= Json;

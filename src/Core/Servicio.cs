@@ -100,12 +100,12 @@ namespace AlroMex.Core
                 List<string> select = new List<string>();
                 Dictionary<string, object> where= new Dictionary<string, object>();
                 where.Add(Clave, Valor);
-                IList clientes = repositorio.Select(Entidad, select, where);
+                IList lista = repositorio.Select(Entidad, select, where);
 
-                EntityObject cliente = (System.Data.Objects.DataClasses.EntityObject)clientes[0];
+                EntityObject objeto = (EntityObject)lista[0];
 
                 JavaScriptSerializer jsonStringSerialize = new JavaScriptSerializer();
-                string jsonString = jsonStringSerialize.Serialize(cliente.ToDictionary(true, false));
+                string jsonString = jsonStringSerialize.Serialize(objeto.ToDictionary(true, false));
 
                 resultado.Estado = "OK";
                 resultado.Mensaje = "Selección de registro correcta";
