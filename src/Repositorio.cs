@@ -50,8 +50,8 @@ namespace AlroMex
 
         public object Copiar(string Entidad, string Clave, object Valor, Dictionary<string, object> Datos)
         {
-            string EntityKeyValue = string.Format("{0}.{1}",_contexto.DefaultContainerName,Entidad);
-            EntityKey ek = new EntityKey(EntityKeyValue, Clave, Valor);
+            string NombreConjunto = string.Format("{0}.{1}",_contexto.DefaultContainerName,Entidad);
+            EntityKey ek = new EntityKey(NombreConjunto, Clave, Valor);
             EntityObject obO = (EntityObject)_contexto.GetObjectByKey(ek);
             EntityObject ob = obO.Clone(false);
             ob.Inicializar(Datos);
@@ -167,8 +167,8 @@ namespace AlroMex
         #region Consultas
         public object SeleccionarPorId(string Entidad, string Clave, object Valor)
         {
-            String EntityKeyValue = string.Format("{0}.{1}", _contexto.DefaultContainerName, Entidad);
-            EntityKey ek = new EntityKey(EntityKeyValue, Clave, Valor);
+            String NombreConjunto = string.Format("{0}.{1}", _contexto.DefaultContainerName, Entidad);
+            EntityKey ek = new EntityKey(NombreConjunto, Clave, Valor);
             EntityObject ob = (EntityObject)_contexto.GetObjectByKey(ek);
             _contexto.Detach(ob);
             return ob;
